@@ -49,6 +49,12 @@ public enum VerdictCause
 
     /// <summary>The order could not be screened because the store was unavailable.</summary>
     StoreUnavailable = 5,
+
+    /// <summary>A transient vendor failure (rate limit, unreachable service) held the order unscreened.</summary>
+    NotScreened = 6,
+
+    /// <summary>Any other vendor failure, such as quota or rejection, held the order as unscreenable.</summary>
+    Unscreenable = 7,
 }
 
 /// <summary>What an operator decided about a held order.</summary>

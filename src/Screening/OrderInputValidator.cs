@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using Renrelia.Hostpanel.Plugins.FraudLabsPro.Domain;
 
 namespace Renrelia.Hostpanel.Plugins.FraudLabsPro.Screening;
 

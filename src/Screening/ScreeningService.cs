@@ -183,7 +183,7 @@ public sealed class ScreeningService
         FraudDecision.Review,
         cause,
         Score: null,
-        Status: null,
+        VendorStatus: null,
         TransactionId: null,
         ScreenedAt: _time.GetUtcNow(),
         Review: null);

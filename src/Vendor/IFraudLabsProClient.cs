@@ -52,6 +52,12 @@ public enum VendorFault
 
     /// <summary>The reply could not be read for the question it claims to answer.</summary>
     InvalidReply = 4,
+
+    /// <summary>The vendor is rate limiting the plugin; a transient failure, so the order is not screened.</summary>
+    RateLimited = 5,
+
+    /// <summary>The vendor refused the request with a non-success status and a body that is no JSON.</summary>
+    Rejected = 6,
 }
 
 /// <summary>
