@@ -23,7 +23,7 @@ var app = builder.Build();
 var plugin = new FraudLabsProPlugin(
     app.Configuration,
     new MemoryPluginStore(),
-    new EndpointTransport(IPEndPoint.Parse(app.Configuration["Transport:Endpoint"] ?? "127.0.0.1:5443")),
+    new EndpointTransport(IPEndPoint.Parse(app.Configuration["Transport:Endpoint"] ?? throw new InvalidOperationException("Transport:Endpoint is not set."))),
     app.Services.GetRequiredService<ILogger<FraudLabsProPlugin>>());
 
 foreach (string template in new[] { PluginRoutes.Screen, PluginRoutes.Verdict, PluginRoutes.Review, PluginRoutes.Connection })
