@@ -89,8 +89,9 @@ public sealed class ScreeningService
             var verdict = await AskVendorAsync(order, ct);
 
             // The verdict is stored before the finally block releases the claim, so the next
-            // claimant finds it on its re-read.
-            return await StoreAsync(verdict, ct);
+            // claimant finds it on its re-read. The vendor has answered and counted the call, so
+            // the save is not cancelled when the shop disconnects.
+            return await StoreAsync(verdict, CancellationToken.None);
         }
         finally
         {
