@@ -5,6 +5,7 @@ using Hostpanel.Sdk.Plugins.Fraud;
 using Hostpanel.Sdk.Plugins.Lifecycle;
 using Hostpanel.Sdk.Plugins.Provisioning;
 using Hostpanel.Sdk.Plugins.Store;
+using Renrelia.Hostpanel.Plugins.FraudLabsPro.Domain;
 using Renrelia.Hostpanel.Plugins.FraudLabsPro.Endpoints;
 using Renrelia.Hostpanel.Plugins.FraudLabsPro.Screening;
 using Renrelia.Hostpanel.Plugins.FraudLabsPro.Settings;
@@ -53,11 +54,11 @@ public sealed class FraudLabsProPlugin : IPluginEndpoints, IPluginStatus, IFraud
         ILogger logger)
         : this(
             settings.Thresholds,
-            new Vendor.FraudLabsProClient(
+            new FraudLabsProClient(
                 transport,
                 settings.ApiKey,
-                Vendor.FraudLabsProClient.ProductionOrigin,
-                Vendor.FraudLabsProClient.DefaultTimeout,
+                FraudLabsProClient.ProductionOrigin,
+                FraudLabsProClient.DefaultTimeout,
                 TimeProvider.System),
             store,
             TimeProvider.System,
@@ -67,7 +68,7 @@ public sealed class FraudLabsProPlugin : IPluginEndpoints, IPluginStatus, IFraud
 
     /// <summary>Builds the plugin around an explicit vendor client, store and clock.</summary>
     internal FraudLabsProPlugin(
-        Domain.ScoreThresholds thresholds,
+        ScoreThresholds thresholds,
         IFraudLabsProClient client,
         IPluginStore store,
         TimeProvider timeProvider,
@@ -91,18 +92,18 @@ public sealed class FraudLabsProPlugin : IPluginEndpoints, IPluginStatus, IFraud
         // Calls from any other area get the same 404 as an unknown route.
         if (call.Area != PluginArea.Backoffice)
         {
-            return PluginReply.Problem(StatusNotFound, "route_not_found");
+            return PluginReply.Problem(StatusNotFound, ProblemCodes.RouteNotFound);
         }
 
         // The match is on the route template, not the concrete path; the order reference comes
         // from the route values.
         return (call.Method, call.Route) switch
         {
-            (PluginRouteMethod.Post, "/orders/{orderRef}/screen") => await ScreenAsync(call, ct),
-            (PluginRouteMethod.Post, "/orders/{orderRef}/review") => await ReviewAsync(call, ct),
-            (PluginRouteMethod.Get, "/orders/{orderRef}/verdict") => await ReadVerdictAsync(call, ct),
-            (PluginRouteMethod.Get, "/connection") => await TestConnectionAsync(ct),
-            _ => PluginReply.Problem(StatusNotFound, "route_not_found"),
+            (PluginRouteMethod.Post, PluginRoutes.Screen) => await ScreenAsync(call, ct),
+            (PluginRouteMethod.Post, PluginRoutes.Review) => await ReviewAsync(call, ct),
+            (PluginRouteMethod.Get, PluginRoutes.Verdict) => await ReadVerdictAsync(call, ct),
+            (PluginRouteMethod.Get, PluginRoutes.Connection) => await TestConnectionAsync(ct),
+            _ => PluginReply.Problem(StatusNotFound, ProblemCodes.RouteNotFound),
         };
     }
 
@@ -115,8 +116,8 @@ public sealed class FraudLabsProPlugin : IPluginEndpoints, IPluginStatus, IFraud
         {
             return await _client.CheckKeyAsync(ct) switch
             {
-                Vendor.KeyCheck.Valid => new PluginStatusReport(PluginHealth.Operational),
-                Vendor.KeyCheck.InvalidKey => new PluginStatusReport(
+                KeyCheck.Valid => new PluginStatusReport(PluginHealth.Operational),
+                KeyCheck.InvalidKey => new PluginStatusReport(
                     PluginHealth.Unavailable,
                     "FraudLabs Pro refused the API key."),
                 _ => new PluginStatusReport(
@@ -180,7 +181,7 @@ public sealed class FraudLabsProPlugin : IPluginEndpoints, IPluginStatus, IFraud
         var reasons = new List<FraudScoreReason>();
         // Only a Reject status adds HighRiskScore; any other status adds no reason. The score and
         // IP country always pass through, and the reason list may be empty.
-        if (result.Status == Domain.VendorStatus.Reject)
+        if (result.Status == VendorStatus.Reject)
         {
             reasons.Add(FraudScoreReason.HighRiskScore);
         }
@@ -199,20 +200,20 @@ public sealed class FraudLabsProPlugin : IPluginEndpoints, IPluginStatus, IFraud
         // A missing body and malformed JSON both end up here as body_invalid.
         if (body is null)
         {
-            return PluginReply.Problem(StatusBadRequest, "body_invalid");
+            return PluginReply.Problem(StatusBadRequest, ProblemCodes.BodyInvalid);
         }
 
         // The route reference may be an empty string when absent. The validator's own error code
         // wins, with body_invalid as the fallback.
-        Screening.OrderInputResult input = OrderInputValidator.Validate(OrderRefOf(call), body);
+        OrderInputResult input = OrderInputValidator.Validate(OrderRefOf(call), body);
         if (input.Order is not { } order)
         {
-            return PluginReply.Problem(StatusBadRequest, input.ErrorCode ?? "body_invalid");
+            return PluginReply.Problem(StatusBadRequest, input.ErrorCode ?? ProblemCodes.BodyInvalid);
         }
 
         // Only input problems are mapped in this handler; any exception from screening propagates
         // to the host.
-        Domain.ScreeningVerdict verdict = await _screening.ScreenAsync(order, ct);
+        ScreeningVerdict verdict = await _screening.ScreenAsync(order, ct);
         return PluginReply.Json(VerdictView.From(verdict));
     }
 
@@ -221,13 +222,13 @@ public sealed class FraudLabsProPlugin : IPluginEndpoints, IPluginStatus, IFraud
         string orderRef = OrderRefOf(call);
         if (!OrderReference.IsValid(orderRef))
         {
-            return PluginReply.Problem(StatusBadRequest, "order_ref_invalid");
+            return PluginReply.Problem(StatusBadRequest, ProblemCodes.OrderRefInvalid);
         }
 
         // A valid reference with no stored verdict is a 404, not an error.
-        Domain.ScreeningVerdict? verdict = await _screening.GetAsync(orderRef, ct);
+        ScreeningVerdict? verdict = await _screening.GetAsync(orderRef, ct);
         return verdict is null
-            ? PluginReply.Problem(StatusNotFound, "verdict_not_found")
+            ? PluginReply.Problem(StatusNotFound, ProblemCodes.VerdictNotFound)
             : PluginReply.Json(VerdictView.From(verdict));
     }
 
@@ -238,27 +239,27 @@ public sealed class FraudLabsProPlugin : IPluginEndpoints, IPluginStatus, IFraud
         // even when the decision is also bad.
         if (!OrderReference.IsValid(orderRef))
         {
-            return PluginReply.Problem(StatusBadRequest, "order_ref_invalid");
+            return PluginReply.Problem(StatusBadRequest, ProblemCodes.OrderRefInvalid);
         }
 
         ReviewInput? body = ReadBody<ReviewInput>(call);
         // The words must match exactly and in lower case, so "Approve" is refused. A missing body,
         // a missing field or any other word gives decision_invalid.
-        Domain.ReviewDecision? decision = body?.Decision switch
+        ReviewDecision? decision = body?.Decision switch
         {
-            ApproveWord => Domain.ReviewDecision.Approve,
-            RejectWord => Domain.ReviewDecision.Reject,
+            ApproveWord => ReviewDecision.Approve,
+            RejectWord => ReviewDecision.Reject,
             _ => null,
         };
         if (decision is not { } value)
         {
-            return PluginReply.Problem(StatusBadRequest, "decision_invalid");
+            return PluginReply.Problem(StatusBadRequest, ProblemCodes.DecisionInvalid);
         }
 
         ReviewResult? review = await _reviews.ReviewAsync(orderRef, value, ct);
         if (review is null)
         {
-            return PluginReply.Problem(StatusNotFound, "verdict_not_found");
+            return PluginReply.Problem(StatusNotFound, ProblemCodes.VerdictNotFound);
         }
 
         // Recorded without a verdict falls through to 404. NotHeld and Conflict share 409 and
@@ -267,10 +268,10 @@ public sealed class FraudLabsProPlugin : IPluginEndpoints, IPluginStatus, IFraud
         {
             ReviewOutcome.Recorded when review.Verdict is { } recorded =>
                 PluginReply.Json(VerdictView.From(recorded)),
-            ReviewOutcome.NotHeld => PluginReply.Problem(StatusConflict, "order_not_held"),
-            ReviewOutcome.Conflict => PluginReply.Problem(StatusConflict, "review_conflict"),
-            ReviewOutcome.FeedbackFailed => PluginReply.Problem(StatusBadGateway, "feedback_failed"),
-            _ => PluginReply.Problem(StatusNotFound, "verdict_not_found"),
+            ReviewOutcome.NotHeld => PluginReply.Problem(StatusConflict, ProblemCodes.OrderNotHeld),
+            ReviewOutcome.Conflict => PluginReply.Problem(StatusConflict, ProblemCodes.ReviewConflict),
+            ReviewOutcome.FeedbackFailed => PluginReply.Problem(StatusBadGateway, ProblemCodes.FeedbackFailed),
+            _ => PluginReply.Problem(StatusNotFound, ProblemCodes.VerdictNotFound),
         };
     }
 
@@ -292,7 +293,7 @@ public sealed class FraudLabsProPlugin : IPluginEndpoints, IPluginStatus, IFraud
         catch (FraudLabsProException fault)
         {
             _logger.LogWarning("The FraudLabs Pro connection test failed ({Fault}).", fault.Fault);
-            return PluginReply.Problem(StatusBadGateway, "vendor_unavailable");
+            return PluginReply.Problem(StatusBadGateway, ProblemCodes.VendorUnavailable);
         }
     }
 
@@ -300,7 +301,7 @@ public sealed class FraudLabsProPlugin : IPluginEndpoints, IPluginStatus, IFraud
     /// A missing route value becomes an empty string, and the caller's validation decides on it.
     /// </summary>
     private static string OrderRefOf(PluginCall call) =>
-        call.RouteValues.TryGetValue("orderRef", out string? value) ? value : string.Empty;
+        call.RouteValues.TryGetValue(PluginRoutes.OrderRefValue, out string? value) ? value : string.Empty;
 
     private static T? ReadBody<T>(PluginCall call)
         where T : class

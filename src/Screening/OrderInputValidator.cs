@@ -44,14 +44,14 @@ public static class OrderInputValidator
 
         if (!OrderReference.IsValid(orderRef))
         {
-            return OrderInputResult.Invalid("order_ref_invalid");
+            return OrderInputResult.Invalid(ProblemCodes.OrderRefInvalid);
         }
 
         // The IP address is required; every other field is optional.
         var ipAddress = input.IpAddress?.Trim();
         if (ipAddress is null || !IsIpAddress(ipAddress))
         {
-            return OrderInputResult.Invalid("ip_address_invalid");
+            return OrderInputResult.Invalid(ProblemCodes.IpAddressInvalid);
         }
 
         // Sent in its canonical textual form, which keeps repeated screens of the same address consistent.
@@ -60,14 +60,14 @@ public static class OrderInputValidator
         var email = Optional(input.Email);
         if (email is not null && !IsEmail(email))
         {
-            return OrderInputResult.Invalid("email_invalid");
+            return OrderInputResult.Invalid(ProblemCodes.EmailInvalid);
         }
 
         // Upper-cased before the check, so "us" is accepted and sent as "US".
         var billCountry = Optional(input.BillCountry)?.ToUpperInvariant();
         if (billCountry is not null && !IsLetters(billCountry, CountryCodeLength))
         {
-            return OrderInputResult.Invalid("bill_country_invalid");
+            return OrderInputResult.Invalid(ProblemCodes.BillCountryInvalid);
         }
 
         var billAddress = Optional(input.BillAddress);
@@ -77,33 +77,33 @@ public static class OrderInputValidator
         if (!IsText(billAddress, MaxTextLength) || !IsText(billCity, MaxTextLength)
             || !IsText(billState, MaxTextLength))
         {
-            return OrderInputResult.Invalid("bill_address_invalid");
+            return OrderInputResult.Invalid(ProblemCodes.BillAddressInvalid);
         }
 
         var billZipCode = Optional(input.BillZipCode);
         if (!IsText(billZipCode, MaxZipLength))
         {
-            return OrderInputResult.Invalid("bill_zip_code_invalid");
+            return OrderInputResult.Invalid(ProblemCodes.BillZipCodeInvalid);
         }
 
         // A sensible ceiling rejects a malformed (or abusive) amount outright; it is well clear of
         // any plausible order total, so it cannot reject a genuine one.
         if (input.Amount is { } amount && (amount < 0 || amount > MaxAmount))
         {
-            return OrderInputResult.Invalid("amount_invalid");
+            return OrderInputResult.Invalid(ProblemCodes.AmountInvalid);
         }
 
         var currency = Optional(input.Currency)?.ToUpperInvariant();
         if (currency is not null && !IsLetters(currency, CurrencyCodeLength))
         {
-            return OrderInputResult.Invalid("currency_invalid");
+            return OrderInputResult.Invalid(ProblemCodes.CurrencyInvalid);
         }
 
         // Lower-cased to match the ordinal set, so "PayPal" is accepted and sent as "paypal".
         var paymentMode = Optional(input.PaymentMode)?.ToLowerInvariant();
         if (paymentMode is not null && !PaymentModes.Contains(paymentMode))
         {
-            return OrderInputResult.Invalid("payment_mode_invalid");
+            return OrderInputResult.Invalid(ProblemCodes.PaymentModeInvalid);
         }
 
         var binNumber = Optional(input.BinNumber);
@@ -112,7 +112,7 @@ public static class OrderInputValidator
             && (binNumber.Length is not (ShortBinLength or LongBinLength)
                 || !binNumber.All(char.IsAsciiDigit)))
         {
-            return OrderInputResult.Invalid("bin_number_invalid");
+            return OrderInputResult.Invalid(ProblemCodes.BinNumberInvalid);
         }
 
         return OrderInputResult.Valid(new OrderDetails(
