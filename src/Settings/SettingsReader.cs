@@ -66,7 +66,7 @@ public static class SettingsReader
 
         // After trimming only digits parse: "050" gives 50, while "+50", "50.0" and "5,0" throw.
         if (!int.TryParse(raw.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out int score)
-            || score is < 1 or > 100)
+            || score is < ScoreThresholds.MinScore or > ScoreThresholds.MaxScore)
         {
             throw new InvalidOperationException(
                 $"The '{key}' setting must be a whole number from 1 to 100.");

@@ -43,7 +43,7 @@ public static class VendorReplyReader
         if (!root.TryGetProperty(ScoreMember, out JsonElement scoreElement)
             || scoreElement.ValueKind is not JsonValueKind.Number
             || !scoreElement.TryGetInt32(out int score)
-            || score is < 1 or > 100)
+            || score is < ScoreThresholds.MinScore or > ScoreThresholds.MaxScore)
         {
             throw new FraudLabsProException(VendorFault.InvalidReply);
         }
@@ -120,8 +120,8 @@ public static class VendorReplyReader
         int? errorCode = ReadErrorCode(root);
         // Only 10012 with Approve or 10013 with Reject count as already recorded. Any other
         // pairing falls through to ThrowOnError and throws.
-        bool alreadyRecorded = (errorCode == 10012 && decision == ReviewDecision.Approve)
-            || (errorCode == 10013 && decision == ReviewDecision.Reject);
+        bool alreadyRecorded = (errorCode == VendorErrorCodes.AlreadyApproved && decision == ReviewDecision.Approve)
+            || (errorCode == VendorErrorCodes.AlreadyRejected && decision == ReviewDecision.Reject);
         if (alreadyRecorded)
         {
             return FeedbackOutcome.AlreadyRecorded;
@@ -159,8 +159,8 @@ public static class VendorReplyReader
             {
                 // https://dev.fraudlabspro.com/express-api/error-code — 10001: incorrect API key; 10006:
                 // unauthorized IP. FraudLabs Pro means the key.
-                10001 or 10006 => KeyCheck.InvalidKey,
-                10011 => KeyCheck.Valid,
+                VendorErrorCodes.InvalidApiKey or VendorErrorCodes.ApiKeyExpired => KeyCheck.InvalidKey,
+                VendorErrorCodes.TransactionNotFound => KeyCheck.Valid,
                 null when reply.IsSuccess => KeyCheck.Valid,
                 _ => KeyCheck.Unknown,
             };
