@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Hostpanel.Sdk.Plugins.Diagnostics;
 using Hostpanel.Sdk.Plugins.Store;
 using Renrelia.Hostpanel.Plugins.FraudLabsPro.Domain;
 using Renrelia.Hostpanel.Plugins.FraudLabsPro.Vendor;

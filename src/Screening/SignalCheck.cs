@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using Hostpanel.Sdk.Plugins.Diagnostics;
 using Hostpanel.Sdk.Plugins.Fraud;
 
@@ -13,7 +12,7 @@ namespace Renrelia.Hostpanel.Plugins.FraudLabsPro.Screening;
 /// <remarks>
 /// This is what the panel forwards when it asks for the advisory signal.
 /// </remarks>
-public sealed partial record SignalCheck
+public sealed record SignalCheck
 {
     /// <summary>The longest domain a signal check keeps.</summary>
     private const int MaxDomainLength = 253;

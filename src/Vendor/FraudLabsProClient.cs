@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using Hostpanel.Sdk.Plugins.Enums;
@@ -180,7 +181,7 @@ public sealed class FraudLabsProClient : IFraudLabsProClient
             Content = new StringContent(body, Encoding.UTF8, JsonMediaType),
         };
         request.Headers.Accept.Add(
-            new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(JsonMediaType));
+            new MediaTypeWithQualityHeaderValue(JsonMediaType));
         return await SendAsync(request, ct);
     }
 
